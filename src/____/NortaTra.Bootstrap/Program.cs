@@ -17,11 +17,20 @@ namespace Dranonia.H3Bootstrap
     {
         private const string OfflineBundleRequired = "false";
         private const string StagedInstall = "true";
+        private const string AppName = "漫禾本地视频";
+        private const string OfficialRequiredText = "选择工作目录";
 
         private static readonly string InstallLocationFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dranonia", "Installer", "desktop-install-path.txt");
         private static string DesktopInstallDirectory = GetDefaultDesktopInstallDirectory();
         private static readonly string PreviousDesktopInstallDirectory = DesktopInstallDirectory;
+
+        private static string GetDefaultDesktopInstallDirectory()
+        {
+            var recorded = File.Exists(InstallLocationFile) ? File.ReadAllText(InstallLocationFile).Trim() : "";
+            if (!String.IsNullOrWhiteSpace(recorded)) return recorded;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Dranonia");
+        }
 
         private sealed class SharedInstallerProgressForm : Form
         {
@@ -112,6 +121,31 @@ namespace Dranonia.H3Bootstrap
                 {
                     form.Dispose();
                 }
+            }
+        }
+
+        private static void ApplyRoundedCorners(Form form, int radius)
+        {
+            var diameter = radius * 2;
+            var path = new System.Drawing.Drawing2D.GraphicsPath();
+            path.AddArc(0, 0, diameter, diameter, 180, 90);
+            path.AddArc(form.Width - diameter, 0, diameter, diameter, 270, 90);
+            path.AddArc(form.Width - diameter, form.Height - diameter, diameter, diameter, 0, 90);
+            path.AddArc(0, form.Height - diameter, diameter, diameter, 90, 90);
+            path.CloseFigure();
+            form.Region = new Region(path);
+        }
+
+        private static bool SelectComfyUiWorkspace(out string workspace)
+        {
+            workspace = "";
+            using (var dialog = new FolderBrowserDialog { Description = "选择 ComfyUI 工作目录（将自动创建 models、custom_nodes 等文件夹）", ShowNewFolderButton = true })
+            {
+                if (dialog.ShowDialog() != DialogResult.OK) return false;
+                workspace = TryPrepareComfyUiWorkspace(dialog.SelectedPath);
+                if (!String.IsNullOrWhiteSpace(workspace)) return true;
+                MessageBox.Show("无法在所选位置创建 ComfyUI 工作目录，请选择有写入权限的文件夹。", "无法创建工作目录", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
             }
         }
 
@@ -288,6 +322,52 @@ namespace Dranonia.H3Bootstrap
                 File.WriteAllText(runtimeTemp, runtimePayload, new UTF8Encoding(false));
                 if (File.Exists(runtimePath)) File.Replace(runtimeTemp, runtimePath, null); else File.Move(runtimeTemp, runtimePath);
             }
+        }
+
+        private static System.Text.RegularExpressions.Regex JsonStringProperty(string key)
+        {
+            return new System.Text.RegularExpressions.Regex("(\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*:\\s*\")(?<value>(?:\\\\.|[^\"\\\\])*)\"");
+        }
+
+        private static string GetJsonString(string json, string key)
+        {
+            var match = JsonStringProperty(key).Match(json ?? "");
+            return match.Success ? System.Text.RegularExpressions.Regex.Replace(match.Groups["value"].Value, "\\\\(.)", "$1") : "";
+        }
+
+        private static string UpsertJsonString(string json, string key, string value)
+        {
+            var escapedValue = (value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+            var property = JsonStringProperty(key);
+            if (property.IsMatch(json)) return property.Replace(json, match => match.Groups[1].Value + escapedValue + "\"", 1);
+            var firstBrace = json.IndexOf('{');
+            var rest = json.Substring(firstBrace + 1);
+            return json.Substring(0, firstBrace + 1) + "\"" + key + "\":\"" + escapedValue + "\"" + (rest.TrimStart().StartsWith("}") ? "" : ",") + rest;
+        }
+
+        private static int Install(string workspace)
+        {
+            try
+            {
+                WriteOnboardingState(workspace, Path.Combine(workspace, "models"), Boolean.Parse(StagedInstall));
+                Directory.CreateDirectory(Path.GetDirectoryName(InstallLocationFile));
+                File.WriteAllText(InstallLocationFile, DesktopInstallDirectory, Encoding.UTF8);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, AppName + " 安装器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+        }
+
+        private static int Verify()
+        {
+            var workspace = TryGetOfficialComfyUiWorkspace();
+            Console.WriteLine("ComfyUI 工作目录：" + workspace);
+            Console.WriteLine("官方 ComfyUI 程序：" + TryGetOfficialComfyUiExecutable());
+            Console.WriteLine("桌面程序安装目录：" + DesktopInstallDirectory);
+            return !String.IsNullOrWhiteSpace(workspace) && File.Exists(InstallLocationFile) ? 0 : 1;
         }
     }
 }
