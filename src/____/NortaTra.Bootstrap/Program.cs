@@ -284,11 +284,11 @@ namespace Dranonia.H3Bootstrap
             var escapedModelRoot = (modelRoot ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
             var json = "{\""
                 + "officialComfyInstallPath\":\"" + escapedInstallPath + "\","
-                + "officialComfyWorkspace\":\"" + escapedWorkspace + "\","
-                + "modelRoot\":\"" + escapedModelRoot + "\","
-                + "officialComfyDetectedAt\":\"" + DateTimeOffset.Now.ToString("O") + "\","
-                + "stagedInstall\":" + (stagedInstall ? StagedInstall : OfflineBundleRequired) + ","
-                + "nextStep\":\"" + "configure-model-root" + "\""
+                + "\"officialComfyWorkspace\":\"" + escapedWorkspace + "\","
+                + "\"modelRoot\":\"" + escapedModelRoot + "\","
+                + "\"officialComfyDetectedAt\":\"" + DateTimeOffset.Now.ToString("O") + "\","
+                + "\"stagedInstall\":" + (stagedInstall ? StagedInstall : OfflineBundleRequired) + ","
+                + "\"nextStep\":\"" + "configure-model-root" + "\""
                 + "}";
             File.WriteAllText(Path.Combine(dataDirectory, "local-compute-onboarding.json"), json, Encoding.UTF8);
             var settingsDirectory = Path.Combine(
