@@ -45,6 +45,10 @@ namespace Dranonia.H3Bootstrap.Tests
             Write(Path.Combine(Config, "ComfyUI", "config.json"), "{ \"basePath\": \"" + workspace + "\" }");
             var settingsPath = Path.Combine(Data, "Dranonia", "Canvas", "State", "path-settings.json");
             Write(settingsPath, "{\"ComfyUiPath\":\"C:\\\\old\",\"Theme\":\"dark\"}");
+            var runtimePath = Path.Combine(Data, "Dranonia", "H3Data", "comfy-root.json");
+            Write(runtimePath, "{\"workspaceRoot\":\"old\",\"pythonExecutable\":\"/nowhere/python.exe\"}");
+            var locationPath = Path.Combine(Data, "Dranonia", "Installer", "desktop-install-path.txt");
+            Write(locationPath, " /opt/Dranonia\n");
 
             Assert.Equal(0, Run());
 
@@ -61,7 +65,8 @@ namespace Dranonia.H3Bootstrap.Tests
             Assert.Contains(",\"officialComfyDetectedAt\":\"", state);
             Assert.Contains(",\"stagedInstall\":true,", state);
             Assert.EndsWith(",\"nextStep\":\"configure-model-root\"}", state);
-            Assert.Contains("\"workspaceRoot\":\"" + workspace + "\"", File.ReadAllText(Path.Combine(Data, "Dranonia", "H3Data", "comfy-root.json")));
+            Assert.Contains("\"workspaceRoot\":\"" + workspace + "\"", File.ReadAllText(runtimePath));
+            Assert.Equal("/opt/Dranonia", File.ReadAllText(locationPath));
             Assert.Equal(0, Run("--verify"));
         }
 
@@ -80,6 +85,7 @@ namespace Dranonia.H3Bootstrap.Tests
             var config = File.ReadAllText(configPath);
             Assert.Contains("\"basePath\": \"" + workspace + "\"", config);
             Assert.Contains("\"locale\": \"zh\"", config);
+            Assert.Equal(Path.Combine(Data, "Programs", "Dranonia"), File.ReadAllText(Path.Combine(Data, "Dranonia", "Installer", "desktop-install-path.txt")));
             Assert.Equal("{\"ComfyUiModelsPath\":\"" + Path.Combine(workspace, "models") + "\",\"ComfyUiWorkPath\":\"" + workspace + "\",\"ComfyUiPath\":\"" + home + "\"}",
                 File.ReadAllText(Path.Combine(Data, "Dranonia", "Canvas", "State", "path-settings.json")));
         }
