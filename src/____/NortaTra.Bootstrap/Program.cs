@@ -326,7 +326,7 @@ namespace Dranonia.H3Bootstrap
 
         private static System.Text.RegularExpressions.Regex JsonStringProperty(string key)
         {
-            return new System.Text.RegularExpressions.Regex("(\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*:\\s*\")(?<value>(?:\\\\.|[^\"\\\\])*)\"");
+            return new System.Text.RegularExpressions.Regex("\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*:\\s*\"(?<value>(?:\\\\.|[^\"\\\\])*)\"");
         }
 
         private static string GetJsonString(string json, string key)
@@ -338,8 +338,8 @@ namespace Dranonia.H3Bootstrap
         private static string UpsertJsonString(string json, string key, string value)
         {
             var escapedValue = (value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-            var property = JsonStringProperty(key);
-            if (property.IsMatch(json)) return property.Replace(json, match => match.Groups[1].Value + escapedValue + "\"", 1);
+            var existing = JsonStringProperty(key).Match(json).Groups["value"];
+            if (existing.Success) return json.Substring(0, existing.Index) + escapedValue + json.Substring(existing.Index + existing.Length);
             var firstBrace = json.IndexOf('{');
             var rest = json.Substring(firstBrace + 1);
             return json.Substring(0, firstBrace + 1) + "\"" + key + "\":\"" + escapedValue + "\"" + (rest.TrimStart().StartsWith("}") ? "" : ",") + rest;
