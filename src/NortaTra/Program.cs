@@ -22,24 +22,22 @@ namespace Dranonia.H3Bootstrap
                 var host = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(243, 244, 246) };
                 host.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 3, BackColor = Color.FromArgb(68, 128, 93) });
                 form.Controls.Add(host);
-                Func<bool> detect = null;
                 var status = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(100, 105, 112), Font = new Font("Microsoft YaHei UI", 10.5F, FontStyle.Regular, GraphicsUnit.Point), Location = new Point(167, 502), Size = new Size(626, 34) };
                 var browse = new Button { Text = OfficialRequiredText, Location = new Point(294, 556), Size = new Size(236, 40), Font = new Font("Microsoft YaHei UI", 10.5F, FontStyle.Regular, GraphicsUnit.Point), BackColor = Color.FromArgb(68, 128, 93), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
                 browse.FlatAppearance.BorderSize = 0;
                 Image charImg = null; try { using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("char")) { if (s != null) charImg = Image.FromStream(s); } } catch { }
-                PictureBox paintPic = null;
-                if (charImg != null) { paintPic = new PictureBox { Image = charImg, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Location = new Point(120, 20), Size = new Size(720, 420) }; host.Controls.Add(paintPic); }
+                if (charImg != null) host.Controls.Add(new PictureBox { Image = charImg, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Location = new Point(120, 20), Size = new Size(720, 420) });
                 new ToolTip().SetToolTip(browse, "未检测到 ComfyUI 官方版时，自动完成官方安装。");
                 var busy = new ProgressBar { Style = ProgressBarStyle.Marquee, Visible = false, MarqueeAnimationSpeed = 28, Size = new Size(270, 4), Location = new Point(345, 470) };
-                detect = () =>
+                Func<bool> detect = () =>
                 {
                     status.Text = "正在重新检测官方 ComfyUI…";
                     status.ForeColor = Color.FromArgb(100, 105, 112);
                     form.Refresh();
-                    var twRoot = TryGetOfficialComfyUiWorkspace();
-                    if (!string.IsNullOrWhiteSpace(twRoot))
+                    var workspace = TryGetOfficialComfyUiWorkspace();
+                    if (!string.IsNullOrWhiteSpace(workspace))
                     {
-                        form.Tag = twRoot;
+                        form.Tag = workspace;
                         form.DialogResult = DialogResult.OK;
                         return true;
                     }
