@@ -169,7 +169,7 @@ namespace Dranonia.H3Bootstrap
             {
                 Path.Combine(personal, "ComfyUI"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "ComfyUI"),
-                "C:\\\\ComfyUI"
+                "C:\\ComfyUI"
             };
             foreach (var candidate in candidates)
             {
