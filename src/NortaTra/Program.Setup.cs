@@ -276,13 +276,12 @@ namespace Dranonia.H3Bootstrap
             var officialInstallPath = Path.GetDirectoryName(workspace);
             var escapedInstallPath = (officialInstallPath ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
             var escapedModelRoot = (modelRoot ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-            var json = "{\""
-                + "officialComfyInstallPath\":\"" + escapedInstallPath + "\","
+            var json = "{\"officialComfyInstallPath\":\"" + escapedInstallPath + "\","
                 + "\"officialComfyWorkspace\":\"" + escapedWorkspace + "\","
                 + "\"modelRoot\":\"" + escapedModelRoot + "\","
                 + "\"officialComfyDetectedAt\":\"" + DateTimeOffset.Now.ToString("O") + "\","
                 + "\"stagedInstall\":" + (stagedInstall ? StagedInstall : OfflineBundleRequired) + ","
-                + "\"nextStep\":\"" + "configure-model-root" + "\""
+                + "\"nextStep\":\"configure-model-root\""
                 + "}";
             File.WriteAllText(Path.Combine(dataDirectory, "local-compute-onboarding.json"), json, Encoding.UTF8);
             var settingsDirectory = Path.Combine(
